@@ -302,7 +302,7 @@ namespace NrBinVerify
       if (!File.Exists(BinPath))
         return BIN_VERIFY_RES.OPEN_BINARY_FAIL;
 
-      using (FileStream fs = new FileStream(BinPath, FileMode.Open))
+      using (FileStream fs = new FileStream(BinPath, FileMode.Open, FileAccess.Read))
       {
         SignInfo SignatureInfo = FindAndRecoverSign(fs);
         if (SignatureInfo == null)
