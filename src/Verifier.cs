@@ -195,7 +195,7 @@ namespace NrBinVerify
         return null;
       }
 
-      System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
+      using System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
 
       fs.Seek(data_off, SeekOrigin.Begin);
 
@@ -208,7 +208,10 @@ namespace NrBinVerify
         {
           to_read_len = BUFFER_SIZE;
         }
-        fs.Read(buffer, 0, (int)to_read_len);
+        if (fs.Read(buffer, 0, (int)to_read_len) != to_read_len)
+        {
+          return null;
+        }
         md5.TransformBlock(buffer, 0, (int)to_read_len, null, 0);
         total_read_len += to_read_len;
       }
@@ -232,7 +235,7 @@ namespace NrBinVerify
         return null;
       }
 
-      System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create();
+      using System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create();
 
       fs.Seek(data_off, SeekOrigin.Begin);
 
@@ -245,7 +248,10 @@ namespace NrBinVerify
         {
           to_read_len = BUFFER_SIZE;
         }
-        fs.Read(buffer, 0, (int)to_read_len);
+        if (fs.Read(buffer, 0, (int)to_read_len) != to_read_len)
+        {
+          return null;
+        }
         sha256.TransformBlock(buffer, 0, (int)to_read_len, null, 0);
         total_read_len += to_read_len;
       }
