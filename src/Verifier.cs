@@ -46,7 +46,7 @@ namespace NrBinVerify
     {
       byte[] bytes = new byte[value.Length + 1];
       Buffer.BlockCopy(value, 0, bytes, 1, value.Length);
-      Array.Reverse((Array)bytes);
+      Array.Reverse(bytes);
       return new System.Numerics.BigInteger(bytes);
     }
 
@@ -71,7 +71,7 @@ namespace NrBinVerify
       {
         Array.Resize(ref message, RSA2048_SIGN_LEN);
       }
-      Array.Reverse((Array)message);
+      Array.Reverse(message);
 
       /* Verify the padding of recovered message*/
       if (message[0] != 0 || message[1] != 0x1)
@@ -119,7 +119,7 @@ namespace NrBinVerify
     {
       byte[] bytes = new byte[value.Length + 1];
       Buffer.BlockCopy(value, 0, bytes, 1, value.Length);
-      Array.Reverse((Array)bytes);
+      Array.Reverse(bytes);
       return new System.Numerics.BigInteger(bytes);
     }
 
@@ -144,7 +144,7 @@ namespace NrBinVerify
       {
         Array.Resize(ref message, RSA4096_SIGN_LEN);
       }
-      Array.Reverse((Array)message);
+      Array.Reverse(message);
 
       /* Verify the padding of recovered message*/
       if (message[0] != 0 || message[1] != 0x1)
