@@ -328,10 +328,10 @@ namespace NrBinVerify
         if (fs.Read(elfanew_buf, 0, 4) != 4)
           return BIN_VERIFY_RES.READ_ELFANEW_FAIL;
 
-        uint eldanew = BitConverter.ToUInt32(elfanew_buf, 0);
+        uint elfanew = BitConverter.ToUInt32(elfanew_buf, 0);
 
         byte[] ep_buf = new byte[4]; // DataWidth of DWORD
-        if (fs.Seek(eldanew + 0x28, SeekOrigin.Begin) != eldanew + 0x28)
+        if (fs.Seek(elfanew + 0x28, SeekOrigin.Begin) != elfanew + 0x28)
           return BIN_VERIFY_RES.READ_EPADDR_FAIL;
 
         if (fs.Read(ep_buf, 0, 4) != 4)
