@@ -28,8 +28,8 @@ namespace NrBinVerify
     internal uint data_len;
     internal SignInfo(byte[] serialized_data)
     {
-      this.hash = new byte[32];
-      Array.Copy(serialized_data, this.hash, 32);
+      this.hash = new byte[SHA256HASH.SHA256_DIGEST_LEN];
+      Array.Copy(serialized_data, this.hash, SHA256HASH.SHA256_DIGEST_LEN);
       this.addr_of_ep = BitConverter.ToUInt32(serialized_data, 32);
       this.data_off = BitConverter.ToUInt32(serialized_data, 36);
       this.data_len = BitConverter.ToUInt32(serialized_data, 40);
