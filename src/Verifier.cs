@@ -304,7 +304,6 @@ namespace NrBinVerify
         return BIN_VERIFY_RES.INCORRECT_PEMDATA;
       }
 
-      BIN_VERIFY_RES result = BIN_VERIFY_RES.SUCCESS;
       if (!File.Exists(BinPath))
         return BIN_VERIFY_RES.OPEN_BINARY_FAIL;
 
@@ -342,14 +341,13 @@ namespace NrBinVerify
         if (ep_raddr != SignatureInfo.addr_of_ep)
           return BIN_VERIFY_RES.INCORRECT_EPADDR;
       }
-      return result;
+      return BIN_VERIFY_RES.SUCCESS;
     }
     private SignInfo FindAndRecoverSign(FileStream fs)
     {
       byte[] sign_off_buf = new byte[8]; // DataWidth of QWORD
       byte[] sign = new byte[signature_size];
 
-      byte[] signature = null;
       if (fs.Seek(0x1c, SeekOrigin.Begin) != 0x1c)
       {
         return null;
@@ -371,7 +369,7 @@ namespace NrBinVerify
         return null;
       }
 
-      signature = RSA4096.Recover(Modulous, Exponent, sign);
+      byte[] signature = RSA4096.Recover(Modulous, Exponent, sign);
 
       if (signature == null || signature.Length != sign_info_size)
       {
